@@ -204,8 +204,15 @@ namespace DBObjectSearchLib
                     .Take(1)
                     .FirstOrDefault();
 
-                // If revID or an earlier version does not exist, the null dereference is caught
-                // and reported as DataAccessError instead of returning null entities.
+                // A revID that does not exist fails on orig.Name above and is reported as
+                // DataAccessError; a first revision has no earlier version and gets NoPrevRev.
+                if (prevEntity == null)
+                {
+                    entity = null;
+                    entityContent = null;
+                    return new CallState(CallResult.NoPrevRev, String.Empty);
+                }
+
                 entityContent = _context.GetTable<DBObjectVersionContent>().FirstOrDefault(f => f.DBObjectVersionID == prevEntity.ID);
                 entity = prevEntity;
 

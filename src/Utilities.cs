@@ -47,9 +47,8 @@ namespace DBObjectSearchLib
 
                 DA da = new DA();
 
-                // Once any function, view, procedure or trigger revision is a drop event, this
-                // stays true for the rest of the method, and every later object in that order gets
-                // only its DROP guard with no body.
+                // Set for each function, view, procedure or trigger from its own event: a drop event
+                // gets only its DROP guard with no body.
                 bool IsDropObjectsExists = false;
 
                 //Loop through ordered collection by Type
@@ -89,10 +88,7 @@ namespace DBObjectSearchLib
                     {
                         // EventType must be non-null here or the call throws; a value such as
                         // "DROP_FUNCTION" matches.
-                        if (dbo.EventType.ToLower().Contains("drop"))
-                        {
-                            IsDropObjectsExists = true;
-                        }
+                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
 
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         functionString += "GO\n------------------------------------------------------------------------------------------------------\n";
@@ -116,10 +112,7 @@ namespace DBObjectSearchLib
 
                     foreach (DBObjectVersion dbo in dbosByType.FirstOrDefault(w => w.Key == "VIEW"))
                     {
-                        if (dbo.EventType.ToLower().Contains("drop"))
-                        {
-                            IsDropObjectsExists = true;
-                        }
+                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         viewString += "GO\n------------------------------------------------------------------------------------------------------\n";
                         viewString += "------------------------------------------------------------------------------------------------------\n";
@@ -139,10 +132,7 @@ namespace DBObjectSearchLib
 
                     foreach (DBObjectVersion dbo in dbosByType.FirstOrDefault(w => w.Key == "PROCEDURE"))
                     {
-                        if (dbo.EventType.ToLower().Contains("drop"))
-                        {
-                            IsDropObjectsExists = true;
-                        }
+                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
 
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         procString += "GO\n------------------------------------------------------------------------------------------------------\n";
@@ -162,10 +152,7 @@ namespace DBObjectSearchLib
                 {
                     foreach (DBObjectVersion dbo in dbosByType.FirstOrDefault(w => w.Key == "TRIGGER"))
                     {
-                        if (dbo.EventType.ToLower().Contains("drop"))
-                        {
-                            IsDropObjectsExists = true;
-                        }
+                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
 
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         trigString += "GO\n------------------------------------------------------------------------------------------------------\n";
@@ -398,7 +385,7 @@ namespace DBObjectSearchLib
 
                             DBObjectVersion dbov = new DBObjectVersion() { };
 
-                            if (new DA().GetLatestObjectRevByTypeSchemaAndName(type, schema, name, out dbov).Result == CallResult.Success)
+                            if (new DA().GetLatestObjectRevByTypeSchemaAndName(type, schema, name, out dbov).Result == CallResult.Success && dbov != null)
                             {
                                 //object found and no problems there
                                 if (lstObjects == null)
