@@ -5,6 +5,7 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${STANDIN_PORT:-1433}
 
+[ -n "$(pg_lsclusters -h)" ] || pg_createcluster "$(ls /usr/lib/postgresql | sort -V | tail -n 1)" main >/dev/null
 service postgresql start >/dev/null
 until pg_isready -q; do sleep 1; done
 runuser -u postgres -- psql -qc "ALTER USER postgres PASSWORD 'standin'"

@@ -66,7 +66,7 @@ class TdsSession
                 Send(reply.ToArray());
             }
         }
-        catch (IOException) { }
+        catch (Exception) { }
         finally
         {
             _db?.Dispose();
@@ -244,7 +244,7 @@ class TdsSession
             // under INSERT's.
             Done(w, (ushort)(affected >= 0 ? 0x10 : 0), 0xC3, Math.Max(affected, 0));
         }
-        catch (NpgsqlException e)
+        catch (Exception e)
         {
             var message = Encoding.Unicode.GetBytes(e.Message);
             var server = BVarChar("standin");

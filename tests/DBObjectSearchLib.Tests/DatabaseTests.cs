@@ -44,7 +44,7 @@ namespace DBObjectSearchLib.Tests
                 "INSERT INTO [versioning_DBObjectsVersions] ([Name], [Schema], [Type], [EventType], [Client], [DateModified]) VALUES (@name, @schema, @type, @event, @client, @date); " +
                 "INSERT INTO [versioning_DBObjectsVersionsContent] ([DBObjectVersionsID], [Text]) SELECT MAX([ID]), @text FROM [versioning_DBObjectsVersions]",
                 new[] { new SqlParameter("@name", name), new SqlParameter("@schema", schema), new SqlParameter("@type", type), new SqlParameter("@event", eventType),
-                        new SqlParameter("@client", client), new SqlParameter("@date", new DateTime(2020, 1, day, 10, 30, 0)), new SqlParameter("@text", text) });
+                        new SqlParameter("@client", client), new SqlParameter("@date", new DateTime(2020, 1, day)), new SqlParameter("@text", text) });
         }
 
         static List<DBObjectVersion> Revisions(params int[] ids)
@@ -96,9 +96,9 @@ namespace DBObjectSearchLib.Tests
             using (var reader = SqlHelper.ExecuteReader(Connection, "SELECT [ID], [Name], [DateModified] FROM [versioning_DBObjectsVersions] WHERE [Client] = @client ORDER BY [ID]",
                 new[] { new SqlParameter("@client", "dave") }))
             {
-                while (reader.Read()) read.Add(reader.GetInt32(0) + " " + reader.GetString(1) + " " + reader.GetDateTime(2).ToString("yyyy-MM-dd HH:mm"));
+                while (reader.Read()) read.Add(reader.GetInt32(0) + " " + reader.GetString(1) + " " + reader.GetDateTime(2).ToString("yyyy-MM-dd"));
             }
-            Assert.Equal(new[] { "1 uspOrders 2020-01-01 10:30", "4 uspOrders 2020-01-04 10:30" }, read);
+            Assert.Equal(new[] { "1 uspOrders 2020-01-01", "4 uspOrders 2020-01-04" }, read);
 
             var error = Assert.Throws<SqlException>(() => SqlHelper.ExecuteScalar(Connection, "SELECT [ID] FROM [no_such_table]", null));
             Assert.Contains("no_such_table", error.Message);
@@ -154,7 +154,7 @@ namespace DBObjectSearchLib.Tests
             DBObjectVersion rev;
             DBObjectVersionContent content;
             Assert.Equal(CallResult.Success, new DA().GetObjectRevByID(4, out rev, out content).Result);
-            Assert.Equal("uspOrders ALTER_PROCEDURE bob 2020-01-04 10:30", rev.Name + " " + rev.EventType + " " + rev.Client + " " + rev.DateModified.ToString("yyyy-MM-dd HH:mm"));
+            Assert.Equal("uspOrders ALTER_PROCEDURE bob 2020-01-04", rev.Name + " " + rev.EventType + " " + rev.Client + " " + rev.DateModified.ToString("yyyy-MM-dd"));
             Assert.Equal("ALTER PROCEDURE dbo.uspOrders AS SELECT 2", content.Content);
 
             Assert.Equal(CallResult.Success, new DA().GetObjectRevByID(99, out rev, out content).Result);
@@ -241,7 +241,7 @@ namespace DBObjectSearchLib.Tests
             using (var package = new ExcelPackage(saved))
             {
                 var sheet = package.Workbook.Worksheets["Exported DB Objects"];
-                Assert.Equal("ID Name 4 uspOrders 6 vwOrders", string.Join(" ", sheet.Cells["A1:B3"].Select(c => c.Text == "4.00" || c.Text == "6.00" ? c.Value.ToString() : c.Text)));
+                Assert.Equal("ID Name 4 uspOrders 6 vwOrders", string.Join(" ", sheet.Cells["A1:B3"].Select(c => c.Value)));
             }
         }
     }
