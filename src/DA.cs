@@ -108,12 +108,11 @@ namespace DBObjectSearchLib
 
                 if (workingCopy)
                 {
-                    // Keeps the highest ID for each name only, so objects with the same name in
-                    // different schemas or types collapse into one. Groups come out in order of
+                    // Keeps the highest ID for each schema and name. Groups come out in order of
                     // first appearance, and that input is sorted by descending ID, so the newest
                     // objects stay first before Take.
                     recordsList = recordsList
-                        .GroupBy(g => g.Name)
+                        .GroupBy(g => new { g.Schema, g.Name })
                         .Select(s => s.OrderByDescending(o => o.ID).First())
                         .Take(top)
                         .ToList();
@@ -195,10 +194,12 @@ namespace DBObjectSearchLib
             {
                 var orig = _context.GetTable<DBObjectVersion>().FirstOrDefault(f => f.ID == revID);
 
-                // Matches on name only, not on schema or type. It takes the nearest lower ID.
+                // Matches on type, schema and name. It takes the nearest lower ID.
                 var prevEntity = _context.GetTable<DBObjectVersion>()
                     .Where(
-                        f => f.Name == orig.Name &&
+                        f => f.Type == orig.Type &&
+                        f.Schema == orig.Schema &&
+                        f.Name == orig.Name &&
                         f.ID < revID)
                     .OrderByDescending(o => o.ID)
                     .Take(1)

@@ -33,7 +33,7 @@ namespace DBObjectSearchLib
                 List<DBObjectVersion> lstMigrationObjects = new List<DBObjectVersion>();
 
                 // get latest revision of each Object; Ignore Tables
-                foreach (IGrouping<string, DBObjectVersion> dbos in lstEntities.Where(w => w.Type != "TABLE").GroupBy(g => g.Name.ToLower()))
+                foreach (IGrouping<string, DBObjectVersion> dbos in lstEntities.Where(w => w.Type != "TABLE").GroupBy(g => (g.Schema + "." + g.Name).ToLower()))
                 {
                     var latest = dbos.OrderByDescending(o => o.ID).Take(1).FirstOrDefault();
                     lstMigrationObjects.Add(latest);
@@ -225,8 +225,8 @@ namespace DBObjectSearchLib
                 List<DBObjectVersion> lstIndividualObjects = new List<DBObjectVersion>();
 
                 // Unlike the migration script, tables are grouped here too, so only the highest-ID
-                // revision per lower-cased name is listed.
-                foreach (var dbos in lstEntities.GroupBy(g => g.Name.ToLower()))
+                // revision per lower-cased schema and name is listed.
+                foreach (var dbos in lstEntities.GroupBy(g => (g.Schema + "." + g.Name).ToLower()))
                 {
                     var latest = dbos.OrderByDescending(o => o.ID).Take(1).FirstOrDefault();
                     lstIndividualObjects.Add(latest);
@@ -456,8 +456,8 @@ namespace DBObjectSearchLib
                     }
 
                     // Ticks in the name keep repeated exports from overwriting each other, e.g.
-                    // exportedDBObjects638...xls.
-                    string file = Path.GetTempPath() + "exportedDBObjects" + DateTime.Now.Ticks + ".xls";
+                    // exportedDBObjects638...xlsx.
+                    string file = Path.GetTempPath() + "exportedDBObjects" + DateTime.Now.Ticks + ".xlsx";
 
                     FileInfo fi = new FileInfo(file);
                     pck.SaveAs(fi);

@@ -146,6 +146,8 @@ namespace DBObjectSearchLib.Tests
             Assert.Equal("3,2", Search(fromDay: 2, toDay: 4));
             Assert.Equal("6,5", Search(top: 2));
             Assert.Equal("6,5,4,3", Search(workingCopy: true, top: 4));
+            AddRevision("uspOrders", "sales", "PROCEDURE", "CREATE_PROCEDURE", "bob", 7, "CREATE PROCEDURE sales.uspOrders AS SELECT 7");
+            Assert.Equal("7,6,5,4,3,2", Search(workingCopy: true));
         }
 
         [Fact]
@@ -177,12 +179,13 @@ namespace DBObjectSearchLib.Tests
         {
             DBObjectVersion rev;
             DBObjectVersionContent content;
-            AddRevision("uspOrders", "dbo", "PROCEDURE", "ALTER_PROCEDURE", "bob", 7, "ALTER PROCEDURE dbo.uspOrders AS SELECT 7");
-            Assert.Equal(CallResult.Success, new DA().GetPrevObjectRevByID(7, out rev, out content).Result);
+            AddRevision("uspOrders", "sales", "PROCEDURE", "CREATE_PROCEDURE", "bob", 7, "CREATE PROCEDURE sales.uspOrders AS SELECT 7");
+            AddRevision("uspOrders", "dbo", "PROCEDURE", "ALTER_PROCEDURE", "bob", 8, "ALTER PROCEDURE dbo.uspOrders AS SELECT 8");
+            Assert.Equal(CallResult.Success, new DA().GetPrevObjectRevByID(8, out rev, out content).Result);
             Assert.Equal(4, rev.ID);
             Assert.Equal("ALTER PROCEDURE dbo.uspOrders AS SELECT 2", content.Content);
 
-            Assert.Equal(CallResult.NoPrevRev, new DA().GetPrevObjectRevByID(1, out rev, out content).Result);
+            Assert.Equal(CallResult.NoPrevRev, new DA().GetPrevObjectRevByID(7, out rev, out content).Result);
             Assert.Null(rev);
             Assert.Null(content);
             Assert.Equal(CallResult.DataAccessError, new DA().GetPrevObjectRevByID(99, out rev, out content).Result);
@@ -192,13 +195,15 @@ namespace DBObjectSearchLib.Tests
         public void GenerateMigrationScriptWritesNewestRevisionsInSectionOrder()
         {
             string script;
-            var state = new Utilities().GenerateMigrationScript(Revisions(1, 2, 3, 4, 5, 6), out script);
+            AddRevision("uspOrders", "sales", "PROCEDURE", "CREATE_PROCEDURE", "bob", 7, "CREATE PROCEDURE sales.uspOrders AS SELECT 7");
+            var state = new Utilities().GenerateMigrationScript(Revisions(1, 2, 3, 4, 5, 6, 7), out script);
 
             Assert.Equal(CallResult.Success, state.Result);
             Assert.Contains("CREATE TABLE dbo.Orders (ID INT)", script);
             Assert.Contains("DROP FUNCTION sales.fnTotal \n GO \nCREATE FUNCTION sales.fnTotal()", script);
             Assert.Contains("CREATE PROCEDURE dbo.uspOrders AS SELECT 2", script);
             Assert.DoesNotContain("AS SELECT 1", script);
+            Assert.Contains("CREATE PROCEDURE sales.uspOrders AS SELECT 7", script);
             Assert.Contains("DROP VIEW dbo.vwOld \n GO \n\n", script);
             Assert.DoesNotContain("[vwOld]", script);
             Assert.Contains("DROP VIEW dbo.vwOrders \n GO \nCREATE VIEW dbo.vwOrders AS SELECT 3", script);
@@ -236,7 +241,7 @@ namespace DBObjectSearchLib.Tests
             // fails with "Access denied", so the call's result is not checked, only the workbook.
             new Utilities().ExportToExcel(table);
 
-            var saved = new DirectoryInfo(Path.GetTempPath()).GetFiles("exportedDBObjects*.xls")
+            var saved = new DirectoryInfo(Path.GetTempPath()).GetFiles("exportedDBObjects*.xlsx")
                 .Where(f => f.LastWriteTime >= started).OrderByDescending(f => f.LastWriteTime).First();
             using (var package = new ExcelPackage(saved))
             {

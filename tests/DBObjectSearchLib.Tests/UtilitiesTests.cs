@@ -15,19 +15,19 @@ namespace DBObjectSearchLib.Tests
         }
 
         [Fact]
-        public void GenerateReleaseNotesListsEachNameOnceAtItsHighestIDInSectionOrder()
+        public void GenerateReleaseNotesListsEachSchemaAndNameOnceAtItsHighestIDInSectionOrder()
         {
             var revisions = new List<DBObjectVersion>
             {
-                Rev(1, "old", "uspA", "PROCEDURE"), Rev(2, "dbo", "trgA", "TRIGGER"), Rev(3, "dbo", "vwA", "VIEW"),
-                Rev(4, "dbo", "USPA", "Procedure"), Rev(5, "dbo", "fnA", "FUNCTION"), Rev(6, "dbo", "Orders", "TABLE")
+                Rev(1, "dbo", "uspA", "PROCEDURE"), Rev(2, "dbo", "trgA", "TRIGGER"), Rev(3, "dbo", "vwA", "VIEW"),
+                Rev(4, "dbo", "USPA", "Procedure"), Rev(5, "dbo", "fnA", "FUNCTION"), Rev(6, "dbo", "Orders", "TABLE"), Rev(7, "old", "uspA", "PROCEDURE")
             };
 
             string notes;
             var state = new Utilities().GenerateReleaseNotes(revisions, out notes);
 
             Assert.Equal(CallResult.Success, state.Result);
-            Assert.Equal("[TABLE] dbo.Orders \n[FUNCTION] dbo.fnA \n[VIEW] dbo.vwA \n[PROCEDURE] dbo.USPA \n[TRIGGER] dbo.trgA \n", notes);
+            Assert.Equal("[TABLE] dbo.Orders \n[FUNCTION] dbo.fnA \n[VIEW] dbo.vwA \n[PROCEDURE] dbo.USPA \n[PROCEDURE] old.uspA \n[TRIGGER] dbo.trgA \n", notes);
         }
 
         [Fact]
