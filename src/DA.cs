@@ -205,7 +205,7 @@ namespace DBObjectSearchLib
                     .Take(1)
                     .FirstOrDefault();
 
-                // A revID that does not exist fails on orig.Name above and is reported as
+                // A revID that does not exist fails on orig above and is reported as
                 // DataAccessError; a first revision has no earlier version and gets NoPrevRev.
                 if (prevEntity == null)
                 {
