@@ -66,7 +66,7 @@ namespace DBObjectSearchLib
         /// </summary>
         public static int ExecuteNonQuery(string connectionString, string commandText, SqlParameter[] sqlParams)
         {
-            int afocted = 0;
+            int affected = 0;
             using (SqlConnection con = new SqlConnection(connectionString))
             {
                 using (SqlCommand cmd = new SqlCommand(commandText, con))
@@ -76,10 +76,10 @@ namespace DBObjectSearchLib
                     {
                         cmd.Parameters.AddRange(sqlParams);
                     }
-                    afocted = cmd.ExecuteNonQuery();
+                    affected = cmd.ExecuteNonQuery();
                 }
             }
-            return afocted;
+            return affected;
         }
     }
 }
