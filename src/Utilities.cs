@@ -49,7 +49,7 @@ namespace DBObjectSearchLib
 
                 // Set for each function, view, procedure or trigger from its own event: a drop event
                 // gets only its DROP guard with no body.
-                bool IsDropObjectsExists = false;
+                bool isDropEvent = false;
 
                 //Loop through ordered collection by Type
 
@@ -88,7 +88,7 @@ namespace DBObjectSearchLib
                     {
                         // EventType must be non-null here or the call throws; a value such as
                         // "DROP_FUNCTION" matches.
-                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
+                        isDropEvent = dbo.EventType.ToLower().Contains("drop");
 
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         functionString += "GO\n------------------------------------------------------------------------------------------------------\n";
@@ -98,7 +98,7 @@ namespace DBObjectSearchLib
                         // dropped first; without the replace the ALTER would fail on a missing
                         // object.
                         functionString += string.Format("----------------------------------{0}_{1}_{2}----------------------------------\n IF EXISTS(SELECT 1 FROM dbo.sysobjects WHERE id = object_id (N'{3}.{0}')) DROP FUNCTION {3}.{0} \n GO \n{4}\n",
-                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, IsDropObjectsExists ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER FUNCTION", "CREATE FUNCTION", RegexOptions.IgnoreCase));
+                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, isDropEvent ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER FUNCTION", "CREATE FUNCTION", RegexOptions.IgnoreCase));
                     }
                 }
                 #endregion
@@ -112,13 +112,13 @@ namespace DBObjectSearchLib
 
                     foreach (DBObjectVersion dbo in dbosByType.FirstOrDefault(w => w.Key == "VIEW"))
                     {
-                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
+                        isDropEvent = dbo.EventType.ToLower().Contains("drop");
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         viewString += "GO\n------------------------------------------------------------------------------------------------------\n";
                         viewString += "------------------------------------------------------------------------------------------------------\n";
                         viewString += "------------------------------------------------------------------------------------------------------\n";
                         viewString += string.Format("----------------------------------{0}_{1}_{2}----------------------------------\n IF EXISTS(SELECT 1 FROM dbo.sysobjects WHERE id = object_id (N'{3}.{0}')) DROP VIEW {3}.{0} \n GO \n{4}\n", 
-                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, IsDropObjectsExists ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER VIEW", "CREATE VIEW", RegexOptions.IgnoreCase));
+                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, isDropEvent ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER VIEW", "CREATE VIEW", RegexOptions.IgnoreCase));
                     }
                 }
                 #endregion
@@ -132,14 +132,14 @@ namespace DBObjectSearchLib
 
                     foreach (DBObjectVersion dbo in dbosByType.FirstOrDefault(w => w.Key == "PROCEDURE"))
                     {
-                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
+                        isDropEvent = dbo.EventType.ToLower().Contains("drop");
 
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         procString += "GO\n------------------------------------------------------------------------------------------------------\n";
                         procString += "------------------------------------------------------------------------------------------------------\n";
                         procString += "------------------------------------------------------------------------------------------------------\n";
                         procString += string.Format("----------------------------------{0}_{1}_{2}----------------------------------\n IF EXISTS(SELECT 1 FROM dbo.sysobjects WHERE id = object_id (N'{3}.{0}')) DROP PROCEDURE {3}.{0} \n GO \n{4}\n",
-                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, IsDropObjectsExists ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER PROCEDURE", "CREATE PROCEDURE", RegexOptions.IgnoreCase));
+                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, isDropEvent ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER PROCEDURE", "CREATE PROCEDURE", RegexOptions.IgnoreCase));
                     }
                 }
                 #endregion
@@ -152,14 +152,14 @@ namespace DBObjectSearchLib
                 {
                     foreach (DBObjectVersion dbo in dbosByType.FirstOrDefault(w => w.Key == "TRIGGER"))
                     {
-                        IsDropObjectsExists = dbo.EventType.ToLower().Contains("drop");
+                        isDropEvent = dbo.EventType.ToLower().Contains("drop");
 
                         da.GetObjectRevByID(dbo.ID, out tmpObject, out tmpContent);
                         trigString += "GO\n------------------------------------------------------------------------------------------------------\n";
                         trigString += "------------------------------------------------------------------------------------------------------\n";
                         trigString += "------------------------------------------------------------------------------------------------------\n";
                         trigString += string.Format("----------------------------------{0}_{1}_{2}----------------------------------\n IF EXISTS(SELECT 1 FROM dbo.sysobjects WHERE id = object_id (N'{3}.{0}')) DROP TRIGGER {3}.{0} \n GO \n{4}\n", 
-                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, IsDropObjectsExists ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER TRIGGER", "CREATE TRIGGER", RegexOptions.IgnoreCase));
+                                                     dbo.Name, dbo.ID, dbo.DateModified, dbo.Schema, isDropEvent ? string.Empty : Regex.Replace(tmpContent.Content, "ALTER TRIGGER", "CREATE TRIGGER", RegexOptions.IgnoreCase));
                     }
                 }
                 #endregion
