@@ -383,7 +383,7 @@ namespace DBObjectSearchLib
 
                             //we have all the required parameters. We can now go try to find this object in the database
 
-                            DBObjectVersion dbov = new DBObjectVersion() { };
+                            DBObjectVersion dbov;
 
                             if (new DA().GetLatestObjectRevByTypeSchemaAndName(type, schema, name, out dbov).Result == CallResult.Success && dbov != null)
                             {
